@@ -191,8 +191,8 @@ namespace Velnorel.AutoUpdate.ApiClient.Net45
             if (_currentTokenInformation == null || IsTokenExpired())
             {
                 // Use client credentials grant
-                var tokenResult = await new TokenClient(GALRINORCloudIdentityWebServicesUri + "connect/token", ClientId, ClientSecret)
-                    .RequestClientCredentialsAsync(ClientId);
+                var tokenResult = await new TokenClient(new HttpClient(), new TokenClientOptions { Address = GALRINORCloudIdentityWebServicesUri + "connect/token", ClientId = ClientId, ClientSecret = ClientSecret })
+                    .RequestClientCredentialsTokenAsync(ClientId);
 
                 if (tokenResult.IsError)
                 {
