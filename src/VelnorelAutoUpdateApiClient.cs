@@ -360,10 +360,10 @@ namespace Velnorel.AutoUpdate.ApiClient.Net45
 
         private bool IsTokenExpired()
         {
-            // The token counts as expired once the current time minus one minute reaches the
-            // stored expiry. For example, a token stored at 10:00:00 with ExpiresIn 3600 gets an
-            // expiry of 11:00:00, and this check first returns true at 11:01:00.
-            return DateTime.Now.AddMinutes(-1) >= AuthTokenExpirationDateTime;
+            // The token counts as expired one minute before the stored expiry. For example, a
+            // token stored at 10:00:00 with ExpiresIn 3600 gets an expiry of 11:00:00, and this
+            // check first returns true at 10:59:00.
+            return DateTime.Now.AddMinutes(1) >= AuthTokenExpirationDateTime;
         }
     }
 }
