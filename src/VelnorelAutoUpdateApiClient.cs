@@ -22,16 +22,16 @@ namespace Velnorel.AutoUpdate.ApiClient.Net45
         /// A single JSON formatter is used to read success bodies in GetAsync and GetStringAsync.
         /// </summary>
         private readonly MediaTypeFormatter[] mediaTypeFormatters = { new JsonMediaTypeFormatter() };
-        private static ConcurrentDictionary<Uri, HttpClient> _httpClients = new ConcurrentDictionary<Uri, HttpClient>();
-        private static DateTime _authTokenExpirationDateTime = DateTime.MinValue;
-        private static long _authTokenExpiration = 0;
+        private ConcurrentDictionary<Uri, HttpClient> _httpClients = new ConcurrentDictionary<Uri, HttpClient>();
+        private DateTime _authTokenExpirationDateTime = DateTime.MinValue;
+        private long _authTokenExpiration = 0;
         private TokenResponse _currentTokenInformation;
 
         protected readonly string ClientId;
         protected readonly string ClientSecret;
         protected readonly Uri GALRINORCloudIdentityWebServicesUri;
         protected readonly Uri ServiceUri;
-        protected static long AuthTokenExpiration
+        protected long AuthTokenExpiration
         {
             get { return _authTokenExpiration; }
             set
@@ -41,7 +41,7 @@ namespace Velnorel.AutoUpdate.ApiClient.Net45
             }
         }
 
-        protected static System.DateTime AuthTokenExpirationDateTime
+        protected System.DateTime AuthTokenExpirationDateTime
         {
             get { return _authTokenExpirationDateTime; }
             private set { _authTokenExpirationDateTime = value; }
@@ -102,7 +102,7 @@ namespace Velnorel.AutoUpdate.ApiClient.Net45
             // ServiceUri must end with a slash, because the route is joined with string.Format and
             // no separator is added. The segment order is code, version, license, user, which
             // differs from the parameter order.
-            var uri = string.Format("{0}api/notifications/{1}/{2}/{3}/{4}", ServiceUri, applicationCode, applicationVersionNumber, licenseUniqueId, username);
+            var uri = string.Format("{0}api/notifications/{1}/{2}/{3}/{4}", ServiceUri, applicationCode, applicationVersionNumber, licenseUniqueId, Uri.EscapeDataString(username));
             // A non-success status yields an empty response object rather than an exception, while
             // network and token failures still throw.
             return await GetAsync<GetActiveApplicationNotificationsQueryResponse>(uri, string.Empty);
@@ -118,7 +118,7 @@ namespace Velnorel.AutoUpdate.ApiClient.Net45
         public async Task<DismissNotificationResponse> DismissNotification(int notificationId, string licenseUniqueId, string username)
         {
             // The POST carries no body, and every argument travels in the path.
-            var uri = string.Format("{0}api/notifications/dismiss/{1}/{2}/{3}", ServiceUri, notificationId, licenseUniqueId, username);
+            var uri = string.Format("{0}api/notifications/dismiss/{1}/{2}/{3}", ServiceUri, notificationId, licenseUniqueId, Uri.EscapeDataString(username));
             // A non-success status, including the 404 for unknown or already dismissed
             // notifications, yields null.
             return await PostAsync<DismissNotificationResponse>(uri);
@@ -130,9 +130,9 @@ namespace Velnorel.AutoUpdate.ApiClient.Net45
         /// <returns></returns>
         private async Task<HttpClient> GetWebClient()
         {
-            // Clients are cached per ServiceUri in a static dictionary and shared by all
-            // instances, so the handler and default headers below are configured only once per
-            // service address.
+            // Clients are cached per ServiceUri in this instance's dictionary, so the handler and
+            // default headers below, the bearer token among them, are never shared with another
+            // instance.
             if (_httpClients.ContainsKey(ServiceUri))
             {
                 HttpClient client = null;
@@ -186,8 +186,8 @@ namespace Velnorel.AutoUpdate.ApiClient.Net45
         /// </summary>
         private async Task<TokenResponse> EnsureTokenAsync(HttpClient client)
         {
-            // A new instance always fetches a token on first use, even when the cached client
-            // already carries one, because _currentTokenInformation starts out null.
+            // A new instance always fetches a token on first use, because _currentTokenInformation
+            // starts out null.
             if (_currentTokenInformation == null || IsTokenExpired())
             {
                 // Use client credentials grant
@@ -203,11 +203,9 @@ namespace Velnorel.AutoUpdate.ApiClient.Net45
 
                 _currentTokenInformation = tokenResult;
                 // The setter also stamps AuthTokenExpirationDateTime as local now plus ExpiresIn
-                // seconds. That value is static, so every instance reads the expiry of whichever
-                // instance fetched a token last, while the token itself stays per instance.
+                // seconds, for this instance's token alone.
                 AuthTokenExpiration = _currentTokenInformation.ExpiresIn;
-                // The bearer header goes onto the shared HttpClient for this ServiceUri, so every
-                // instance using that client sends the most recently fetched token.
+                // The bearer header goes onto this instance's HttpClient for its ServiceUri.
                 client.SetBearerToken(_currentTokenInformation.AccessToken);
             }
 

@@ -44,6 +44,10 @@ namespace Velnorel.AutoUpdate.ApiClient.Tests
 
             Assert.Equal(new[] { 1, 2 }, response.Notifications.Select(n => n.NotificationId).OrderBy(id => id));
             Assert.Equal("Version 2.2.0 is available", response.Notifications.Single(n => n.NotificationId == 2).Title);
+
+            // A domain account name stays one path segment.
+            response = await CreateClient(server).GetActiveApplicationNotifications(ApplicationCode, "license-list", ApplicationVersionNumber, @"CORP\alice");
+            Assert.Equal(new[] { 1, 2 }, response.Notifications.Select(n => n.NotificationId).OrderBy(id => id));
         }
 
         [Fact]
@@ -58,6 +62,7 @@ namespace Velnorel.AutoUpdate.ApiClient.Tests
             Assert.Equal(new[] { 1, 2 }, await ActiveNotificationIds(client, "license-other"));
             Assert.Null(await client.DismissNotification(2, "license-dismiss", "alice"));
             Assert.Null(await client.DismissNotification(99, "license-dismiss", "alice"));
+            Assert.Equal(1, (await client.DismissNotification(1, "license-dismiss", @"CORP\alice")).NotificationId);
         }
 
         [Fact]
@@ -109,16 +114,26 @@ namespace Velnorel.AutoUpdate.ApiClient.Tests
         }
 
         [Fact]
-        public async Task ExpiredTokenIsRenewedBeforeTheNextCall()
+        public async Task ExpiredTokenIsRenewedBeforeTheNextCallAndEachInstanceKeepsItsOwnToken()
         {
             using (var shortLivedTokens = new StandInServer("--TokenLifetimeSeconds=2"))
             {
                 var client = CreateClient(shortLivedTokens);
                 Assert.Equal(new[] { 1, 2 }, await ActiveNotificationIds(client, "license-expiry"));
+                // A longer-lived token fetched later by another instance does not put off this instance's renewal.
+                Assert.Equal(new[] { 1, 2 }, await ActiveNotificationIds(CreateClient(server), "license-expiry"));
 
                 await Task.Delay(TimeSpan.FromSeconds(3));
 
                 Assert.Equal(new[] { 1, 2 }, await ActiveNotificationIds(client, "license-expiry"));
+
+                // Another instance on the same service address, with a token from another identity service, does not
+                // replace this instance's token.
+                var longLived = CreateClient(server);
+                Assert.Equal(new[] { 1, 2 }, await ActiveNotificationIds(longLived, "license-expiry"));
+                await new VelnorelAutoUpdateApiClient(ApiDefaults.GALRINORAutoUpdateClientId, StandInServer.ClientSecret, server.Uri, shortLivedTokens.Uri)
+                    .GetActiveApplicationNotifications(ApplicationCode, "license-expiry", ApplicationVersionNumber, "alice");
+                Assert.Equal(new[] { 1, 2 }, await ActiveNotificationIds(longLived, "license-expiry"));
             }
         }
     }
