@@ -31,9 +31,9 @@ namespace Velnorel.AutoUpdate.ApiClient.Tests
             return new VelnorelAutoUpdateApiClient(ApiDefaults.GALRINORAutoUpdateClientId, clientSecret, server.Uri, server.Uri);
         }
 
-        private static async Task<int[]> ActiveNotificationIds(VelnorelAutoUpdateApiClient client, string licenseUniqueId)
+        private static async Task<int[]> ActiveNotificationIds(VelnorelAutoUpdateApiClient client, string licenseUniqueId, string username = "alice")
         {
-            var response = await client.GetActiveApplicationNotifications(ApplicationCode, licenseUniqueId, ApplicationVersionNumber, "alice");
+            var response = await client.GetActiveApplicationNotifications(ApplicationCode, licenseUniqueId, ApplicationVersionNumber, username);
             return response.Notifications.Select(n => n.NotificationId).OrderBy(id => id).ToArray();
         }
 
@@ -46,8 +46,7 @@ namespace Velnorel.AutoUpdate.ApiClient.Tests
             Assert.Equal("Version 2.2.0 is available", response.Notifications.Single(n => n.NotificationId == 2).Title);
 
             // A domain account name stays one path segment.
-            response = await CreateClient(server).GetActiveApplicationNotifications(ApplicationCode, "license-list", ApplicationVersionNumber, @"CORP\alice");
-            Assert.Equal(new[] { 1, 2 }, response.Notifications.Select(n => n.NotificationId).OrderBy(id => id));
+            Assert.Equal(new[] { 1, 2 }, await ActiveNotificationIds(CreateClient(server), "license-list", @"CORP\alice"));
         }
 
         [Fact]
