@@ -154,31 +154,31 @@ namespace Velnorel.AutoUpdate.ApiClient.Net45
                 UseDefaultCredentials = true
             };
 
-            var client2 = new HttpClient(handler);
-            client2.BaseAddress = ServiceUri;
+            var newClient = new HttpClient(handler);
+            newClient.BaseAddress = ServiceUri;
 
             //always need to EnsureTokenAsync (when using basic with universal license) as user-specific queries won't work after token expiration
                 // Clear all default headers
-            client2.DefaultRequestHeaders.Accept.Clear();
+            newClient.DefaultRequestHeaders.Accept.Clear();
 
             // Ensure bearer token has been retrieved
-            await EnsureTokenAsync(client2);
+            await EnsureTokenAsync(newClient);
 
             // Disable nagle algorithm to prevent 200ms delay
-            ServicePointManager.FindServicePoint(client2.BaseAddress).UseNagleAlgorithm = false;
+            ServicePointManager.FindServicePoint(newClient.BaseAddress).UseNagleAlgorithm = false;
 
             // Request compressed response
-            client2.DefaultRequestHeaders.AcceptEncoding.Add(StringWithQualityHeaderValue.Parse("gzip"));
-            client2.DefaultRequestHeaders.AcceptEncoding.Add(StringWithQualityHeaderValue.Parse("deflate"));
+            newClient.DefaultRequestHeaders.AcceptEncoding.Add(StringWithQualityHeaderValue.Parse("gzip"));
+            newClient.DefaultRequestHeaders.AcceptEncoding.Add(StringWithQualityHeaderValue.Parse("deflate"));
 
             // Request JSON format
-            client2.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            newClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
             //workaround to prevent concurrency issue adding a new client
             //temp inefficiency of adding the client more than once... 
-            _httpClients.TryAdd(ServiceUri, client2);
+            _httpClients.TryAdd(ServiceUri, newClient);
 
-            return client2;
+            return newClient;
         }
 
         /// <summary>
