@@ -41,7 +41,7 @@ namespace Velnorel.AutoUpdate.ApiClient.Net45
             }
         }
 
-        protected System.DateTime AuthTokenExpirationDateTime
+        protected DateTime AuthTokenExpirationDateTime
         {
             get { return _authTokenExpirationDateTime; }
             private set { _authTokenExpirationDateTime = value; }
